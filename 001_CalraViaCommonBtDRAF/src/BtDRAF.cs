@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Xml;
 using System.Timers;
 using System.Data;
+using CalraVia.Logger;
 
 namespace CalraVia.Common.BtDRAF
 {
@@ -1271,15 +1272,6 @@ namespace CalraVia.Common.BtDRAF
         } 
         #endregion
     }
-    #endregion
-
-    #region btdraf events
-    public delegate void StartWaitHandler();
-    public delegate void StopWaitHandler();
-    public delegate void DeviceAddedHandler(string deviceXml);
-    public delegate void DeviceRemovedHandler(string udn);
-    public delegate void VarChangedHandler(string xml);
-    public delegate void VarDiedHandler(string udn,string serviceName);
     #endregion
 
     #endregion
