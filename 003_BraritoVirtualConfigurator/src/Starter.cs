@@ -43,6 +43,18 @@ namespace Brarito.VirtualConfigurator
         /// <param name="data">istanza di Process</param>
         public void DisableCloseButtonOnFlashWindow(object data)
         {
+            try
+            {
+                Process appProc = (Process)data;
+                // The window exists once the companion waits for input.
+                appProc.WaitForInputIdle();
+                Utility.DisableCloseButton(Utility.FindWindow(null, appProc.MainWindowTitle));
+            }
+            catch (Exception ex)
+            {
+                // Without User32 (off Windows) the companion keeps its button.
+                Utility.Log("Brarito.VirtualConfigurator.Starter.DisableCloseButtonOnFlashWindow", ex.Message);
+            }
         }
 
         /// <summary>
