@@ -756,7 +756,7 @@ namespace Brarito.VirtualConfigurator
                             }
 
                             sb = new StringBuilder();
-                            returnMessage.Body = sb.Append("<param name='pathName'>").Append(fileName).Append("</param>").ToString();
+                            returnMessage.Body = sb.Append("<param name='pathName'>").Append(zippedfileName != string.Empty ? zippedfileName : fileName).Append("</param>").ToString();
                             returnMessage.Status = Message.msgStatus.OK;
                         }
                     }
