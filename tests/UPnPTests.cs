@@ -19,7 +19,6 @@ namespace Tests
         private static DeviceStandIn Play(int port, params string[] devices)
         {
             Environment.SetEnvironmentVariable("UPNPLIB_SSDP_ENDPOINT", "127.0.0.1:" + port);
-            Environment.SetEnvironmentVariable("UPNPLIB_SEARCH_MS", "1500");
             DeviceStandIn standIn = new DeviceStandIn(port, devices);
             standIn.Start();
             return standIn;
