@@ -132,8 +132,8 @@ namespace UPnPDevice
                         device = devices[index];
                         if (path[2] == "description.xml")
                         {
-                            byte[] body = Encoding.UTF8.GetBytes(Description(index));
-                            answer = string.Format("HTTP/1.1 200 OK\r\nContent-Type: text/xml; charset=\"utf-8\"\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n{1}", body.Length, Encoding.UTF8.GetString(body));
+                            string description = Description(index);
+                            answer = string.Format("HTTP/1.1 200 OK\r\nContent-Type: text/xml; charset=\"utf-8\"\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n{1}", Encoding.UTF8.GetByteCount(description), description);
                         }
                         else if (path[2] == "event" && headers.TryGetValue("CALLBACK", out callback))
                         {
