@@ -93,7 +93,8 @@ namespace UPNPLib
                 while (true)
                 {
                     int left = (int)(end - DateTime.Now).TotalMilliseconds;
-                    if (!complete && left <= 0)
+                    // Answers that came inside the window are read before the search completes.
+                    if (!complete && left <= 0 && udp.Available == 0)
                     {
                         complete = true;
                         Dispatch(() => callback.SearchComplete(id));
@@ -218,10 +219,12 @@ namespace UPNPLib
 
     /// <summary>
     /// A service of a found device. AddCallback subscribes to its events; every property of each
-    /// NOTIFY, the first one included, reaches the callbacks.
+    /// NOTIFY, the first one included, reaches the callbacks. The first subscription returns once
+    /// the initial NOTIFY has reached them (at most 5 s), so a search completes with its state.
     /// </summary>
     internal class Service : IUPnPService
     {
+        internal readonly ManualResetEvent InitialEvent = new ManualResetEvent(false);
         private readonly Uri eventUrl;
         private readonly List<IUPnPServiceCallback> callbacks = new List<IUPnPServiceCallback>();
 
@@ -235,12 +238,14 @@ namespace UPNPLib
 
         public void AddCallback(object pUnkCallback)
         {
+            bool first;
             lock (callbacks)
             {
                 callbacks.Add((IUPnPServiceCallback)pUnkCallback);
-                if (callbacks.Count == 1)
-                    EventListener.Subscribe(this, eventUrl);
+                first = callbacks.Count == 1;
             }
+            if (first)
+                EventListener.Subscribe(this, eventUrl);
         }
 
         public void Changed(string name, string value)
@@ -290,6 +295,7 @@ namespace UPNPLib
             request.Headers.Add("NT", "upnp:event");
             request.Headers.Add("TIMEOUT", "Second-1800");
             request.GetResponse().Close();
+            service.InitialEvent.WaitOne(5000);
         }
 
         private static void Accept()
@@ -331,6 +337,7 @@ namespace UPNPLib
                     foreach (XmlNode variable in property.ChildNodes)
                         if (variable.NodeType == XmlNodeType.Element)
                             service.Changed(variable.LocalName, variable.InnerText);
+                service.InitialEvent.Set();
             }
         }
     }
