@@ -90,6 +90,20 @@ namespace Tests
                 Thread.Sleep(100);
             Assert.Equal(new[] { "uuid:gate-1", "uuid:photo-1" }, removed.ToArray().OrderBy(udn => udn));
             Assert.EndsWith("<UPNPData />", draf.GetDevices("udn", "uuid:photo-1"));
+
+            // A new search starts from empty tables, so the device now at address 7 is the only one.
+            standIn = Play(19101, Photo.Replace("photo-1", "photo-2") + "150,7");
+            try
+            {
+                draf.Refresh();
+                for (int i = 0; i < 200 && !draf.IsReady; i++)
+                    Thread.Sleep(100);
+                Assert.Equal("127.0.0.1", draf.GetIPFromSysAddress("7"));
+            }
+            finally
+            {
+                standIn.Stop();
+            }
         }
     }
 }

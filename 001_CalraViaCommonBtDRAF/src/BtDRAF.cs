@@ -52,7 +52,7 @@ namespace CalraVia.Common.BtDRAF
         /// <summary>
         /// Sorted list contaning found devices.
         /// </summary>
-        private static SortedList glUPNPDevicesSortedListTest = new SortedList();
+        private SortedList glUPNPDevicesSortedListTest = new SortedList();
 
         /// <summary>
         /// Dataset containing discovery information
@@ -509,7 +509,11 @@ namespace CalraVia.Common.BtDRAF
                     {
                         // The KO value is a ';'-separated list of "ko,sysaddress" pairs, with
                         // empty entries dropped. Example: "12,3;150,7;20" gives the rows (12,3),
-                        // (150,7) and (20,null) for this udn and service.
+                        // (150,7) and (20,null) for this udn and service. They replace the rows of
+                        // an earlier report.
+                        foreach (DataRow loOldRow in glKOTable.Select("udn = '" + EscapeFilterValue(udn) + "' and serviceid = '" + EscapeFilterValue(serviceID) + "'"))
+                            glKOTable.Rows.Remove(loOldRow);
+
                         string[] lsKOs = varValue.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         string[] lsKOData;
 
@@ -571,7 +575,7 @@ namespace CalraVia.Common.BtDRAF
 
             if (loXmlNode != null)
             {
-                if (loXmlNode.InnerText.Substring(0, glBtDeviceId.Length) == glBtDeviceId)                
+                if (loXmlNode.InnerText.StartsWith(glBtDeviceId, StringComparison.Ordinal))                
                     return true;
                 else                
                     return false;
@@ -603,10 +607,9 @@ namespace CalraVia.Common.BtDRAF
                 if (PresentationURL.Contains("http://"))                                    
                     PresentationURL = PresentationURL.Replace("http://", string.Empty);
                 
-                // This removes every '/', not just the trailing one, so any path segments are
-                // joined onto the host text before the port is cut off.
+                // The path, from the first '/', is cut off before the port.
                 if (PresentationURL.Contains("/"))                                    
-                    PresentationURL = PresentationURL.Replace("/", string.Empty);
+                    PresentationURL = PresentationURL.Substring(0, PresentationURL.IndexOf('/'));
                 
                 if (PresentationURL.Contains(":"))                                    
                     PresentationURL = PresentationURL.Substring(0, PresentationURL.IndexOf(':'));                
@@ -722,6 +725,13 @@ namespace CalraVia.Common.BtDRAF
                     // This reuses i, which is still 0 after the service loop.
                     while (i < glDeviceTable.Rows.Count)
                         glDeviceTable.Rows.RemoveAt(i);
+                }
+
+                //clear KOs
+                if (glKOTable.Rows.Count > 0)
+                {
+                    while (i < glKOTable.Rows.Count)
+                        glKOTable.Rows.RemoveAt(i);
                 }
             }
             catch (Exception ex)
@@ -870,13 +880,17 @@ namespace CalraVia.Common.BtDRAF
 
             // While a search is running, this returns an empty UPNPData element instead of a
             // partial list.
-            if (glSearchCompleted)
+            // Read under the lock that the finder and service callbacks hold while they write.
+            lock (this)
             {
-                loDevRow = glDeviceTable.Select(param + " = '" + EscapeFilterValue(value) + "'");
+                if (glSearchCompleted)
+                {
+                    loDevRow = glDeviceTable.Select(param + " = '" + EscapeFilterValue(value) + "'");
 
-                for (int i = 0; i <= loDevRow.Length - 1; i++)                
-                    loDataElement.AppendChild(loReturnXml.ImportNode(glXmlDataConverter.GetElementFromRow(loDevRow[i]), true));       
+                    for (int i = 0; i <= loDevRow.Length - 1; i++)                
+                        loDataElement.AppendChild(loReturnXml.ImportNode(glXmlDataConverter.GetElementFromRow(loDevRow[i]), true));       
 
+                }
             }
             
             loReturnXml.AppendChild(loDataElement);
@@ -904,13 +918,16 @@ namespace CalraVia.Common.BtDRAF
 
             XmlElement loDataElement = loReturnXml.CreateElement("UPNPData"); ;
 
-            if (glSearchCompleted)
+            lock (this)
             {
-                loServiceRow = glServiceTable.Select(param + " = '" + EscapeFilterValue(value) + "'");
+                if (glSearchCompleted)
+                {
+                    loServiceRow = glServiceTable.Select(param + " = '" + EscapeFilterValue(value) + "'");
 
-                for (int i = 0; i <= loServiceRow.Length - 1; i++)                
-                    loDataElement.AppendChild(loReturnXml.ImportNode(glXmlDataConverter.GetElementFromRow(loServiceRow[i]), true));                
+                    for (int i = 0; i <= loServiceRow.Length - 1; i++)                
+                        loDataElement.AppendChild(loReturnXml.ImportNode(glXmlDataConverter.GetElementFromRow(loServiceRow[i]), true));                
 
+                }
             }
 
             loReturnXml.AppendChild(loDataElement);
@@ -933,18 +950,19 @@ namespace CalraVia.Common.BtDRAF
                 }
 
                 // Cleared before the new search starts, so results found by the new search are not
-                // wiped.
-                ClearDevices();
+                // wiped, and under the lock, as the callbacks of an earlier search may still write.
+                lock (this)
+                    ClearDevices();
 
                 //Create new search
                 glFindData = glUPNPFinder.CreateAsyncFind("upnp:rootdevice", Convert.ToUInt32(0), glUPNPFinderCallback);
 
                 glLogger.AppendSLL(glAssemblyName, "Refresh", "Start searching");
 
-                glUPNPFinder.StartAsyncFind(glFindData);
-
-                //Mark search as not complete
+                //Mark search as not complete, before the search can complete on another thread
                 glSearchCompleted = false;
+
+                glUPNPFinder.StartAsyncFind(glFindData);
 
                 //fire event
                 if (StartWait != null)
@@ -952,6 +970,8 @@ namespace CalraVia.Common.BtDRAF
             }
             catch (Exception ex)
             {
+                // A search that failed to start is not running, so Refresh can be tried again.
+                glSearchCompleted = true;
                 glLogger.AppendMLL(glAssemblyName, "Refresh", "Exception", ex.Message.ToString() + "\r\n" + ex.StackTrace.ToString());
             }
         }
@@ -977,12 +997,15 @@ namespace CalraVia.Common.BtDRAF
             
             string lsTempIP = "0.0.0.0";
 
-            DataRow[] loDev = GetDeviceRowFromKOAndSys(KO, universalAddress);            
+            lock (this)
+            {
+                DataRow[] loDev = GetDeviceRowFromKOAndSys(KO, universalAddress);            
 
-            // When the address is empty, several devices may match; the IP of the first one is
-            // used.
-            if (loDev != null && loDev.Length > 0)
-                lsTempIP = (string)loDev[0]["ip"];
+                // When the address is empty, several devices may match; the IP of the first one is
+                // used.
+                if (loDev != null && loDev.Length > 0)
+                    lsTempIP = (string)loDev[0]["ip"];
+            }
 
             return lsTempIP;
         }
@@ -1006,12 +1029,15 @@ namespace CalraVia.Common.BtDRAF
 
             XmlElement loDataElement = loReturnXml.CreateElement("UPNPData"); ;
 
-            if (glSearchCompleted)
+            lock (this)
             {
-                loDeviceRow = GetDeviceRowFromKOAndSys(KO, universalAddress);
+                if (glSearchCompleted)
+                {
+                    loDeviceRow = GetDeviceRowFromKOAndSys(KO, universalAddress);
 
-                if (loDeviceRow != null && loDeviceRow.Length > 0)
-                    loDataElement.AppendChild(loReturnXml.ImportNode(glXmlDataConverter.GetElementFromRow(loDeviceRow[0]), true));
+                    if (loDeviceRow != null && loDeviceRow.Length > 0)
+                        loDataElement.AppendChild(loReturnXml.ImportNode(glXmlDataConverter.GetElementFromRow(loDeviceRow[0]), true));
+                }
             }
             loReturnXml.AppendChild(loDataElement);
             return loReturnXml.InnerXml;
@@ -1034,15 +1060,18 @@ namespace CalraVia.Common.BtDRAF
 
             XmlElement loDataElement = loReturnXml.CreateElement("UPNPData"); ;
 
-            if (glSearchCompleted)
+            lock (this)
             {
-                // The empty address selects every device that exposes this KO.
-                loDeviceRow = GetDeviceRowFromKOAndSys(KO, "");
-
-                if (loDeviceRow != null)
+                if (glSearchCompleted)
                 {
-                    for (int i = 0; i <= loDeviceRow.Length - 1; i++)                    
-                        loDataElement.AppendChild(loReturnXml.ImportNode(glXmlDataConverter.GetElementFromRow(loDeviceRow[i]), true));                    
+                    // The empty address selects every device that exposes this KO.
+                    loDeviceRow = GetDeviceRowFromKOAndSys(KO, "");
+
+                    if (loDeviceRow != null)
+                    {
+                        for (int i = 0; i <= loDeviceRow.Length - 1; i++)                    
+                            loDataElement.AppendChild(loReturnXml.ImportNode(glXmlDataConverter.GetElementFromRow(loDeviceRow[i]), true));                    
+                    }
                 }
             }
 

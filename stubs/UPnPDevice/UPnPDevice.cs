@@ -170,16 +170,20 @@ namespace UPnPDevice
             request.GetResponse().Close();
         }
 
+        /// <summary>
+        /// The presentation page (not served) is on the device's default HTTP port, so its URL has
+        /// no port.
+        /// </summary>
         private string Description(int index)
         {
             string[] device = devices[index].Select(field => SecurityElement.Escape(field)).ToArray();
             return string.Format(
                 "<?xml version=\"1.0\"?><root xmlns=\"urn:schemas-upnp-org:device-1-0\"><specVersion><major>1</major><minor>0</minor></specVersion><device>" +
                 "<deviceType>{1}</deviceType><friendlyName>{2}</friendlyName><modelName>{3}</modelName><UDN>{0}</UDN><macAddress>{4}</macAddress>" +
-                "<presentationURL>{5}/{6}/</presentationURL><serviceList><service><serviceType>urn:schemas-calravia-it:service:KO:1</serviceType>" +
-                "<serviceId>urn:calravia-it:serviceId:KO</serviceId><SCPDURL>/{6}/scpd.xml</SCPDURL><controlURL>/{6}/control</controlURL><eventSubURL>/{6}/event</eventSubURL>" +
+                "<presentationURL>http://127.0.0.1/{5}/</presentationURL><serviceList><service><serviceType>urn:schemas-calravia-it:service:KO:1</serviceType>" +
+                "<serviceId>urn:calravia-it:serviceId:KO</serviceId><SCPDURL>/{5}/scpd.xml</SCPDURL><controlURL>/{5}/control</controlURL><eventSubURL>/{5}/event</eventSubURL>" +
                 "</service></serviceList></device></root>",
-                device[0], device[1], device[2], device[3], device[4], BaseUrl, index);
+                device[0], device[1], device[2], device[3], device[4], index);
         }
 
         private static Dictionary<string, string> Headers(TextReader reader)
