@@ -65,12 +65,20 @@ namespace Tests
         public void EnvironmentsComeInTextOrderAndTheLocalBusByLine()
         {
             string actuator = "<CONF_OBJECT><KEY_CONF>A</KEY_CONF><KEY_VALUE>{0}</KEY_VALUE></CONF_OBJECT>";
-            string[] rows = ExportCsv(Plants.Plant(
+            string plant = Plants.Plant(
                 Plants.Item("1", "F411", "1", "Two", "3", "S_AUTOM", string.Format(actuator, "2")),
                 Plants.Item("2", "F411", "2", "Ten", "3", "S_AUTOM", string.Format(actuator, "10")),
-                Plants.Item("3", "F411", "3", "Line", "4", "S_AUTOM", "<INTERFACE_ADDRESS>7</INTERFACE_ADDRESS><CONF_ITEM><ITEM_CONF>A</ITEM_CONF><ITEM_VALUE>4</ITEM_VALUE></CONF_ITEM><TYPE_OBJ>2</TYPE_OBJ>")), "Italiano");
-            Assert.Equal(new[] { "\"Montante Privato\"|||\"10\"|2", "\"Montante Privato\"|||\"2\"|1", "\"Bus Locale\"|4|\"7\"|\"4\"|3" },
+                Plants.Item("3", "F411", "3", "Line", "4", "S_AUTOM", "<INTERFACE_ADDRESS>7</INTERFACE_ADDRESS><CONF_ITEM><ITEM_CONF>A</ITEM_CONF><ITEM_VALUE>4</ITEM_VALUE></CONF_ITEM><TYPE_OBJ>2</TYPE_OBJ>"),
+                Plants.Item("4", "F454", "4", "Multi", "4", "S_AUTOM", "<INTERFACE_ADDRESS>8</INTERFACE_ADDRESS><TYPE_OBJ>2</TYPE_OBJ><DIAGNOSTIC><VIRTUAL_CONF>2</VIRTUAL_CONF></DIAGNOSTIC><OBJECT_REF_LIST><OBJECT><KO_DEFAULT_DESC>Luce</KO_DEFAULT_DESC><KO_USER_DESC>L1</KO_USER_DESC>" + string.Format(actuator, "4") + "</OBJECT></OBJECT_REF_LIST>"),
+                Plants.Item("5", "F411", "5", "Plain", "4", "S_AUTOM", "<INTERFACE_ADDRESS>7</INTERFACE_ADDRESS>" + string.Format(actuator, "6")));
+            string[] rows = ExportCsv(plant, "Italiano");
+            Assert.Equal(new[] { "\"Montante Privato\"|||\"10\"|2", "\"Montante Privato\"|||\"2\"|1", "\"Bus Locale\"|4|\"7\"|\"4\"|3", "\"Bus Locale\"|4|\"7\"|\"6\"|5", "\"Bus Locale\"|4|\"8\"|\"4\"|4", "||||", "||||" },
                 rows.Skip(1).Select(row => row.Split('\t')).Select(fields => string.Join("|", fields[3], fields[4], fields[5], fields[6], fields[8])));
+
+            // The thermoregulation part has no local bus line of its own.
+            string path = Path.GetTempFileName();
+            ExportHelper.ExportTXT(path, Plants.Document(plant), "Italiano");
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(path, Encoding.Unicode), "Bus Locale: Livello 4, Indirizzo 7"));
         }
 
         [Fact]

@@ -93,11 +93,15 @@ namespace Tests
             using (FakeGateway fake = new FakeGateway())
             using (Page cmd = new Page(9000))
             {
-                Thread session = new Thread(() => FakeGateway.Handshake(fake, 5).Close());
+                Thread session = new Thread(() =>
+                {
+                    using (TcpClient bridge = FakeGateway.Handshake(fake, 5))
+                        Thread.Sleep(500);
+                });
                 session.Start();
                 Assert.Equal("<root op='LOGIN' sk='COMMAND' status='OK'/>", cmd.Ask(string.Format(Login, 5)));
                 session.Join();
-                // The keep-alive poll (15 s by default) finds the connection gone.
+                // The pending read sees the gateway close the connection.
                 Assert.StartsWith("<root op='NETWORK' sk='COMMAND' status='KO'>Connessione chiusa dal server</root>", cmd.Read(1, 60000));
                 cmd.Ask("<root op='LOGOUT'/>");
             }
@@ -110,7 +114,7 @@ namespace Tests
             Assert.False(OpenCmd.IsID_SEQ1("*#0##"));
             Assert.False(OpenCmd.IsID_SEQ1("*#1#"));
             Assert.False(OpenCmd.IsID_SEQ1("#*12##"));
-            Assert.Throws<FormatException>(() => OpenCmd.IsID_SEQ1(OpenCmd.ACK));
+            Assert.False(OpenCmd.IsID_SEQ1(OpenCmd.ACK));
             Assert.Equal("1234", OpenCmd.ExtractDigitsFromSeq1("*#1234##"));
             Assert.Equal("*#42##", OpenCmd.ID_SEQ2(42));
 

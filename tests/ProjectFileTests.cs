@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using Brarito.VirtualConfigurator;
 using Xunit;
 
 namespace Tests
@@ -48,6 +49,24 @@ namespace Tests
                 using (StreamReader reader = new StreamReader(archive.Entries[0].Open()))
                     Assert.Equal("<PLANT><A><X>9</X></A><B>4</B></PLANT>", reader.ReadToEnd());
             }
+        }
+
+        [Fact]
+        public void ArchiveEntriesComeOutByteForByte()
+        {
+            byte[] bytes = { 0xFF, 0xFE, 0x00, 0xC3, 0x28, 0x80 };
+            string zip = Path.Combine(folder, "binary.mhz");
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (Stream entry = archive.CreateEntry("b_L3.XML").Open())
+                entry.Write(bytes, 0, bytes.Length);
+            ZipHelper helper = new ZipHelper();
+            string name;
+            MemoryStream extracted;
+            Assert.Equal(bytes, helper.GetPlainData(zip, "b_L3.XML").ToArray());
+            Assert.Equal(bytes, helper.GetStreamFromArchive(zip, "b_L3.XML").ToArray());
+            Assert.Equal(bytes, helper.GetStreamFromArchive(zip, true, "_L3.XML", out name).ToArray());
+            helper.UnzipFileFromArchive(zip, true, "_L3.XML", folder, out name, out extracted);
+            Assert.Equal(bytes, extracted.ToArray());
         }
 
         [Fact]

@@ -77,7 +77,7 @@ namespace Brarito.VirtualConfigurator
 			monConnectionReceiveTimeOut = ReadNumericAppSetting("MonConnectionReceiveTimeOut", "1000");
 			monConnectionSendTimeOut = ReadNumericAppSetting("MonConnectionSendTimeOut", "1000");
 			// The keep-alive is configured in seconds and stored in milliseconds, so 15 becomes
-			// 15000. The multiplication is done in int, so even 32767 seconds does not overflow.
+			// 15000. The multiplication is done in int, so up to 2147483 seconds fit.
 			monConnectionKeepAliveTime =
 				ReadNumericAppSetting("MonConnectionKeepAliveTime", "15") * 1000;
 			cmdConnectionPort = ReadNumericAppSetting("CmdConnectionPort", "9000");
@@ -85,9 +85,8 @@ namespace Brarito.VirtualConfigurator
 			cmdConnectionSendTimeOut = ReadNumericAppSetting("CmdConnectionSendTimeOut", "1000");
 			cmdConnectionKeepAliveTime =
 				ReadNumericAppSetting("CmdConnectionKeepAliveTime", "15") * 1000;
-			// This reads the setting with an empty key, so the lookup normally finds nothing and
-			// the default of 30000 applies. That value still fits in a short.
-			upnpAsyncAnswerTimeout = ReadNumericAppSetting("", "30000");
+			// Milliseconds; 30000 when the key is missing.
+			upnpAsyncAnswerTimeout = ReadNumericAppSetting("UPnPAsyncAnswerTimeout", "30000");
 		}
 
 		public static string ReadAppSetting(string key, string defaultValue)
@@ -119,22 +118,23 @@ namespace Brarito.VirtualConfigurator
 		}
 
 		/// <summary>
-		/// Values must fit in a short (-32768 to 32767). A port such as 40000 fails to convert and
-		/// falls back to the default. If the default also fails, the result is 0.
+		/// Values must fit in an int, so any TCP port such as 40000 is read as configured. A value
+		/// that fails to convert falls back to the default. If the default also fails, the result
+		/// is 0.
 		/// </summary>
-		public static short ReadNumericAppSetting(string key, string defaultValue)
+		public static int ReadNumericAppSetting(string key, string defaultValue)
 		{
-			short returnVal = 0;
+			int returnVal = 0;
 			string appSetting = ReadAppSetting(key, defaultValue);
 			try
 			{
-				returnVal = Convert.ToInt16(appSetting);
+				returnVal = Convert.ToInt32(appSetting);
 			}
 			catch
 			{
 				try
 				{
-					returnVal = Convert.ToInt16(defaultValue);
+					returnVal = Convert.ToInt32(defaultValue);
 				}
 				catch
 				{

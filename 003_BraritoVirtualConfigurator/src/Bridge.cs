@@ -207,7 +207,9 @@ namespace Brarito.VirtualConfigurator
             //Inizializzo l'espressione regolare per deserializzare le risposte ricevute dal dispositivo
             this.regexResp = new Regex(@"(?<CompletePkt>.*?\#\#)|(?<TrunkPkt>.*)", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
             //Inizializzo l'espressione regolare per deserializzare i comandi ricevuti dalla pagina web
-            this.regexCmd = new Regex("(?<Message>(<root.*?>.*?</root>)|(<root.*?/>))", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace);
+            // A self-closing <root .../> opens no element, so a command after it in the same read
+            // stays a command of its own.
+            this.regexCmd = new Regex("(?<Message>(<root[^>]*(?<!/)>.*?</root>)|(<root.*?/>))", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace);
             //Creo il server per la comunicazione con la pagina web
             this.server = new Server(serverPort);
             //Imposto i timeout di sicurezza per le connessioni da utilizzare
@@ -363,6 +365,7 @@ namespace Brarito.VirtualConfigurator
                 if (string.IsNullOrEmpty(fileName))
                 {
                     message.Body = "Operazione annullata dall'utente";
+                    Thread.CurrentThread.CurrentUICulture = culture;
                     return message;
                 }
 
@@ -405,6 +408,7 @@ namespace Brarito.VirtualConfigurator
                 if (string.IsNullOrEmpty(fileName))
                 {
                     message.Body = "Operazione annullata dall'utente";
+                    Thread.CurrentThread.CurrentUICulture = culture;
                     return message;
                 }
 
@@ -855,7 +859,7 @@ namespace Brarito.VirtualConfigurator
                     {
                         if (!client.Send(openCmd))
                         {
-                            returnMessage = new Message(Message.msgStatus.OK) { Body = "Errore di scrittura OPEN. Timeout scaduto o connessione persa" };
+                            returnMessage = new Message(Message.msgStatus.KO) { Body = "Errore di scrittura OPEN. Timeout scaduto o connessione persa" };
                             return returnMessage;
                         }
                     }
@@ -913,7 +917,7 @@ namespace Brarito.VirtualConfigurator
         /// <returns>A boolean value</returns>
         private static bool isNetworkConnected()
         {
-            bool returnValue = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0].ToString() != IPAddress.Parse("127.0.0.1").ToString();
+            bool returnValue = !IPAddress.IsLoopback(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0]);
             return returnValue;
         }
 
@@ -1026,10 +1030,17 @@ namespace Brarito.VirtualConfigurator
         private void OnEventPollTimeElapsed(object sender, ElapsedEventArgs e)
         {
             this.pollTimer.Stop();
+            // Read once: another thread may close the client and null the field meanwhile, and
+            // then the session is over and the poll stays stopped.
+            Client client = this.client;
+            if (client == null)
+            {
+                return;
+            }
 
             Utility.Log("Brarito.VirtualConfigurator.Bridge.OnEventPollTimeElapsed", "Bridge ACK poll");
             /*Mi assicuro che la connessione sia ancora attiva*/
-            if (!this.client.Send(OpenCmd.ACK))
+            if (!client.Send(OpenCmd.ACK))
             {
                 if (this.server != null)
                 {
@@ -1346,8 +1357,6 @@ namespace Brarito.VirtualConfigurator
                                 break;
                             #endregion
                         }
-
-                        return currentOpCommand;
                     }
                 }
                 catch (Exception e)

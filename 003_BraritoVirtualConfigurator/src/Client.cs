@@ -30,8 +30,8 @@ namespace Brarito.VirtualConfigurator
         public bool IsConnected
         {
             // This reads the socket's own state as of its last operation, not the isConnected
-            // field.
-            get { return tcpClient.Connected; }
+            // field; with no socket (before Connect, after Close) it is false.
+            get { return tcpClient != null && tcpClient.Connected; }
         }
         
 
@@ -89,6 +89,9 @@ namespace Brarito.VirtualConfigurator
             }
 
             isConnected = false;
+            // Listening on the previous stream ended with it, so StartListen starts a read on the
+            // new one.
+            isListening = false;
 
             try
             {
@@ -186,13 +189,11 @@ namespace Brarito.VirtualConfigurator
                             // Encoding.ASCII turns bytes above 0x7F into '?'.
                             msgReceived += Encoding.ASCII.GetString( responseBuffer, 0, bytes );
 
-                            // Zero bytes means the remote side closed the connection, so the read
-                            // is not started again and background listening ends here.
                             if( bytes > 0 )
                             {
                                 // The event fires only once per batch. Further chunks only append
                                 // to msgReceived until GetAndFlushMessage resets the flag.
-                                if( eventDataRxNotified == false )
+                                if( eventDataRxNotified == false && EventDataAvailable != null )
                                 {
                                     eventDataRxNotified = true;
                                     EventDataAvailable( this, null );
@@ -200,10 +201,24 @@ namespace Brarito.VirtualConfigurator
 
                                 // recheck port for incoming data
                                 ns.BeginRead( responseBuffer, 0, responseBuffer.Length, OnDataReady, ns );
+                                return;
                             }
                         }
                         catch
                         {
+                        }
+
+                        // Zero bytes (the remote side closed the connection) or a failed read (the
+                        // peer reset it) ends background listening, and the loss is reported,
+                        // unless a later Connect has already replaced this stream.
+                        if( ns == this.ns )
+                        {
+                            isConnected = false;
+                            isListening = false;
+                            if( EventConnectionLost != null )
+                            {
+                                EventConnectionLost( this, null );
+                            }
                         }
                     }
                 }
@@ -299,7 +314,10 @@ namespace Brarito.VirtualConfigurator
                         // A failed write counts as a lost connection. The client is disposed, so
                         // later Send calls return false.
                         Close();
-                        EventConnectionLost( this, null );
+                        if( EventConnectionLost != null )
+                        {
+                            EventConnectionLost( this, null );
+                        }
                     }
                 }
             }

@@ -419,6 +419,8 @@ namespace Brarito.VirtualConfigurator
                     posizione = resourceManager.GetString("BusLocale");
 
                     // trova le linee bus che hanno attuatori
+                    // The automation lines found above are not carried over.
+                    lbinterfaces.Clear();
                     foreach (XmlNode node in plantDoc.SelectLocalBusInterfaces(BTSystem.Thermo))
                     {
                         if (!lbinterfaces.ContainsKey(node.InnerText))
@@ -793,6 +795,8 @@ namespace Brarito.VirtualConfigurator
                     }
                     // Montante Locale
                     // trova le linee bus che hanno attuatori
+                    // The automation lines found above are not carried over.
+                    lbinterfaces.Clear();
                     foreach (XmlNode node in plantDoc.SelectLocalBusInterfaces(BTSystem.Thermo))
                     {
                         if (!lbinterfaces.ContainsKey(node.InnerText))

@@ -46,7 +46,7 @@ namespace Brarito.VirtualConfigurator
 			foreach (Process process in processes)
 			{
 				if ((process.Id != current.Id &&
-					(System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == current.MainModule.FileName)))
+					(System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == process.MainModule.FileName)))
 				{
 					//Return the other process instance.
 					return process;

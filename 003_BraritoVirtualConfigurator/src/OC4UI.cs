@@ -141,8 +141,9 @@ namespace Brarito.VirtualConfigurator
                 {
                     return str;
                 }
-                // A new open dialog is created on every call, replacing the one built in
-                // InitializeComponent.
+                // A new open dialog is created on every call, replacing (and releasing) the
+                // previous one.
+                this.vistaOpenFileDialog.Dispose();
                 this.vistaOpenFileDialog = new Ookii.VistaDialogs.VistaOpenFileDialog(true);
                 this.vistaOpenFileDialog.Filter = "MHZ files (*.MHZ)|*.mhz|XML files (*.xml)|*.xml|All files (*.*)|*.*";
                 this.vistaOpenFileDialog.FilterIndex = 1;

@@ -82,10 +82,11 @@ namespace Brarito.VirtualConfigurator
 				return false;
 			if (seq1.Substring(seq1.Length - 2, 2) != "##")
 				return false;
-			// Int32.Parse throws on any non-digit body, such as the monitor form
-			// "*#xx#*123456**2##", so callers get an exception rather than false. A zero body is
-			// rejected because "*#0##" has the same shape as NACK.
-			if (Int32.Parse(seq1.Substring(2, seq1.Length - 4)) == 0)
+			// A body that is not a number, such as the monitor form "*#xx#*123456**2##" or ACK
+			// "*#*1##", gives false. A zero body is rejected because "*#0##" has the same shape
+			// as NACK.
+			int body;
+			if (!Int32.TryParse(seq1.Substring(2, seq1.Length - 4), out body) || body == 0)
 				return false;
 
 			return true;

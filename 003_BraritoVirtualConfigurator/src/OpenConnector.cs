@@ -47,7 +47,12 @@ namespace Brarito.VirtualConfigurator
                         pr.Kill();
 
                     }
-                    catch { }
+                    catch
+                    {
+                        // The instance cannot be ended (e.g. no rights): finding it again would
+                        // loop forever, so this one starts beside it.
+                        break;
+                    }
                 }
 
             }

@@ -38,7 +38,7 @@ namespace Brarito.VirtualConfigurator
             base.TransparencyKey = base.BackColor;
             base.Opacity = 0.0;
             Version version = new Version(Application.ProductVersion);
-            CultureInfo culture = Utilities.SelectThreadLanguage("English");
+            CultureInfo culture = Utilities.SelectThreadLanguage(this.getlanguage());
             try
             {
                 XDocument document = XDocument.Load(this.AppConfig.XmlConfigurationFilePath);

@@ -91,12 +91,13 @@ namespace Brarito.VirtualConfigurator
 
                 // per disabilitare il pulsante x per chiudere l'applicazione nel momento in cui appare la barra blu su winxp
                 ParameterizedThreadStart startThread = new ParameterizedThreadStart(DisableCloseButtonOnFlashWindow);
-                // The thread receives the Process; a failed start is swallowed, leaving the
-                // bridges running with no companion.
+                // The thread receives the Process; a failed start is logged, leaving the bridges
+                // running with no companion.
                 new Thread(startThread).Start(appProc);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Utility.Log("Brarito.VirtualConfigurator.Starter.DoWork", ex.Message);
             }
         }
 

@@ -27,6 +27,10 @@ namespace Brarito.VirtualConfigurator
         /// are appended.
         /// </summary>
         private readonly byte[] readBuffer = new byte[ 1024 * 128 ];
+        /// <summary>
+        /// Keeps the bytes of a UTF-8 character split between two reads until the rest arrives.
+        /// </summary>
+        private readonly Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
         private TcpClient sck = null;
         private TcpListener sckListener = null;
         private Object syncBuffer = new Object();
@@ -110,7 +114,8 @@ namespace Brarito.VirtualConfigurator
                                 "Server received " + nBytes + " bytes");
                             // Text from each read is appended; the buffer grows until
                             // GetAndFlushMessage empties it.
-                            msgReceived += Encoding.UTF8.GetString(readBuffer, 0, nBytes);
+                            char[] chars = new char[utf8Decoder.GetCharCount(readBuffer, 0, nBytes)];
+                            msgReceived += new string(chars, 0, utf8Decoder.GetChars(readBuffer, 0, nBytes, chars, 0));
                             Utility.Log(
                                 System.Reflection.MethodInfo.GetCurrentMethod().ReflectedType.ToString() + "." +
                                 System.Reflection.MethodInfo.GetCurrentMethod().Name,
@@ -150,7 +155,10 @@ namespace Brarito.VirtualConfigurator
                                     System.Reflection.MethodInfo.GetCurrentMethod().ReflectedType.ToString() + "." +
                                     System.Reflection.MethodInfo.GetCurrentMethod().Name,
                                     "Server closes connection upon client disconnection");
-                                CloseConnection();
+                                // Only the current connection is closed; one that a newer client
+                                // replaced was closed when that client was accepted.
+                                if (ns == this.ns)
+                                    CloseConnection();
                             }
                         }
                         catch (Exception ex)
@@ -159,7 +167,8 @@ namespace Brarito.VirtualConfigurator
                                 System.Reflection.MethodInfo.GetCurrentMethod().ReflectedType.ToString() + "." +
                                 System.Reflection.MethodInfo.GetCurrentMethod().Name,
                                 "Error reading: " + ex.Message);
-                            CloseConnection();
+                            if (ns == this.ns)
+                                CloseConnection();
                         }
                     }
                 }
@@ -228,7 +237,8 @@ namespace Brarito.VirtualConfigurator
                 if (disposing)
                 {
                     CloseConnection();
-                    abortListenerThread();
+                    // Stopped first, so the accept the listener thread waits in returns and the
+                    // thread ends before abortListenerThread has to wait for it.
                     if (this.sckListener != null)
                     {
                         try
@@ -238,6 +248,7 @@ namespace Brarito.VirtualConfigurator
                         }
                         catch { }
                     }
+                    abortListenerThread();
                 }
             }
         }
@@ -305,23 +316,27 @@ namespace Brarito.VirtualConfigurator
             System.Net.IPEndPoint localEP = new System.Net.IPEndPoint(IPAddress.Loopback, port);
             try
             {
-                // Backlog of 1 pending connection. Start runs on this thread and its failures are
-                // ignored, so StartListen has already returned true.
+                // Backlog of 1 pending connection. Start runs on this thread, so StartListen has
+                // already returned true; if it fails (the port is taken) the thread ends here.
                 sckListener.Start(1);
             }
             catch (SocketException)
             {
+                isListening = false;
             }
             catch (Exception)
             {
+                isListening = false;
             }
             while (isListening)
             {
                 try
                 {
                     // Blocks until a client connects. The loop then accepts again at once, so a
-                    // later client replaces sck and ns.
-                    this.sck = sckListener.AcceptTcpClient();
+                    // later client replaces sck and ns, once the previous connection is closed.
+                    TcpClient accepted = sckListener.AcceptTcpClient();
+                    CloseConnection();
+                    this.sck = accepted;
                     Utility.Log(
                         System.Reflection.MethodInfo.GetCurrentMethod().ReflectedType.ToString() + "." +
                         System.Reflection.MethodInfo.GetCurrentMethod().Name,

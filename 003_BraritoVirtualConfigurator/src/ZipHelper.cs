@@ -60,7 +60,7 @@ namespace Brarito.VirtualConfigurator
             {
                 if (zip != null)
                 {
-                    // Only drops the reference; the C1ZipFile is not closed here.
+                    zip.Close();
                     zip = null;
                 }
             }
@@ -80,38 +80,42 @@ namespace Brarito.VirtualConfigurator
             MemoryStream mem = null;
             //apre il file zip
             C1.C1Zip.C1ZipFile zip = new C1.C1Zip.C1ZipFile(zipFile);
-            //imposta la password
-            fileToExtract = fileToExtract.Replace(@"\", "/");
-            zip.Password = getZipPassword();
-
-            //legge tutti i file e cerca quello da estrarre
-            foreach (C1.C1Zip.C1ZipEntry entry in zip.Entries)
+            try
             {
-                //skippa se directory
-                if ((entry.Attributes != System.IO.FileAttributes.Directory) &&
-                    //e il file da estrarre
-                   entry.FileName == fileToExtract)
+                //imposta la password
+                fileToExtract = fileToExtract.Replace(@"\", "/");
+                zip.Password = getZipPassword();
+
+                //legge tutti i file e cerca quello da estrarre
+                foreach (C1.C1Zip.C1ZipEntry entry in zip.Entries)
                 {
-                    //imposta la memoria x la funzione
-                    mem = new MemoryStream();
+                    //skippa se directory
+                    if ((entry.Attributes != System.IO.FileAttributes.Directory) &&
+                        //e il file da estrarre
+                       entry.FileName == fileToExtract)
+                    {
+                        //imposta la memoria x la funzione
+                        mem = new MemoryStream();
 
-                    // Content is decoded as text and re-encoded as UTF-8, so binary entries are
-                    // not returned byte for byte.
-                    StreamReader reader = new StreamReader(entry.OpenReader());
-                    byte[] buf = System.Text.Encoding.UTF8.GetBytes(reader.ReadToEnd());
-                    reader.Close();
+                        // The bytes are copied as they are, so binary entries come back intact.
+                        using (Stream reader = entry.OpenReader())
+                            reader.CopyTo(mem);
 
-                    mem.Write(buf, 0, buf.Length);
-                    mem.Position = 0;
+                        mem.Position = 0;
 
-                    //ritorna la memoria
-                    return mem;
+                        //ritorna la memoria
+                        return mem;
+                    }
                 }
+
+
+                //se non trova il file ritorna null
+                return null;
             }
-
-
-            //se non trova il file ritorna null
-            return null;
+            finally
+            {
+                zip.Close();
+            }
         }
 
         /// <summary>
@@ -122,10 +126,12 @@ namespace Brarito.VirtualConfigurator
         {
             MemoryStream mem = null;
 
+            C1.C1Zip.C1ZipFile zip = null;
+
             try
             {
                 //apre il file zip
-                C1.C1Zip.C1ZipFile zip = new C1.C1Zip.C1ZipFile(zipFile);
+                zip = new C1.C1Zip.C1ZipFile(zipFile);
                 //imposta la password
                 zip.Password = getZipPassword();
 
@@ -137,12 +143,10 @@ namespace Brarito.VirtualConfigurator
                         //e il file da estrarre
                        entry.FileName == fileToExtract)
                     {
-                        StreamReader reader = new StreamReader(entry.OpenReader(), System.Text.Encoding.UTF8, true);
-                        byte[] buf = System.Text.Encoding.UTF8.GetBytes(reader.ReadToEnd());
-                        reader.Close();
-
                         //imposta la memoria x la funzione, e la riempie
-                        mem = new MemoryStream(buf);
+                        mem = new MemoryStream();
+                        using (Stream reader = entry.OpenReader())
+                            reader.CopyTo(mem);
                         mem.Position = 0;
 
                         return mem;
@@ -154,6 +158,11 @@ namespace Brarito.VirtualConfigurator
                 mem = null;
                 //in caso di errori torna null
                 return mem;
+            }
+            finally
+            {
+                if (zip != null)
+                    zip.Close();
             }
 
 
@@ -170,10 +179,12 @@ namespace Brarito.VirtualConfigurator
             MemoryStream mem = null;
             fileName = string.Empty;
 
+            C1.C1Zip.C1ZipFile zip = null;
+
             try
             {
                 //apre il file zip
-                C1.C1Zip.C1ZipFile zip = new C1.C1Zip.C1ZipFile(zipFile);
+                zip = new C1.C1Zip.C1ZipFile(zipFile);
                 //imposta la password
                 zip.Password = getZipPassword();
 
@@ -185,12 +196,10 @@ namespace Brarito.VirtualConfigurator
                         // il file da estrarre
                        entry.FileName.EndsWith(partFileName, StringComparison.OrdinalIgnoreCase))
                     {
-                        StreamReader reader = new StreamReader(entry.OpenReader(), System.Text.Encoding.UTF8, true);
-                        byte[] buf = System.Text.Encoding.UTF8.GetBytes(reader.ReadToEnd());
-                        reader.Close();
-
                         //imposta la memoria x la funzione, e la riempie
-                        mem = new MemoryStream(buf);
+                        mem = new MemoryStream();
+                        using (Stream reader = entry.OpenReader())
+                            reader.CopyTo(mem);
                         mem.Position = 0;
 
                         fileName = entry.FileName;
@@ -204,6 +213,11 @@ namespace Brarito.VirtualConfigurator
                 mem = null;
                 //in caso di errori torna null
                 return mem;
+            }
+            finally
+            {
+                if (zip != null)
+                    zip.Close();
             }
 
 
@@ -258,15 +272,18 @@ namespace Brarito.VirtualConfigurator
                 stream.Read(buffer, 0, buffer.Length);
 
                 //legge tutti i file e cerca quello da setattare
-                Stream output = zip.Entries.OpenWriter(fileToSet, false);
-                output.Write(buffer, 0, buffer.Length);
-                output.Close();
+                using (Stream output = zip.Entries.OpenWriter(fileToSet, false))
+                    output.Write(buffer, 0, buffer.Length);
 
                 bResult = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                throw;
+            }
+            finally
+            {
+                zip.Close();
             }
 
             return bResult;
@@ -330,8 +347,6 @@ namespace Brarito.VirtualConfigurator
                             path = pathDirectorySaveFile + @"\" + entry.FileName;
                             fileName = entry.FileName;
                             zip.Entries.Extract(entry.FileName, path);
-                            // Closes the archive before returning; the no-match path returns
-                            // without closing.
                             zip.Close();
                             return path;
                         }
@@ -349,6 +364,8 @@ namespace Brarito.VirtualConfigurator
             {
                 if (zip != null)
                 {
+                    // Also reached when no entry matches.
+                    zip.Close();
                     zip = null;
                 }
             }
@@ -406,12 +423,10 @@ namespace Brarito.VirtualConfigurator
                         if (trovatofile)
                         {
                             // The content is read before extraction, so ms and the written file
-                            // come from the same entry; ms holds its text re-encoded as UTF-8.
-                            StreamReader reader = new StreamReader(entry.OpenReader(), System.Text.Encoding.UTF8, true);
-                            byte[] buf = System.Text.Encoding.UTF8.GetBytes(reader.ReadToEnd());
-                            reader.Close();
-
-                            ms = new MemoryStream(buf);
+                            // come from the same entry, byte for byte.
+                            ms = new MemoryStream();
+                            using (Stream reader = entry.OpenReader())
+                                reader.CopyTo(ms);
                             ms.Position = 0;
 
                             string pathF = pathDirectorySaveFile + @"\" + Guid.NewGuid().ToString() + entry.FileName;
@@ -436,6 +451,8 @@ namespace Brarito.VirtualConfigurator
             {
                 if (zip != null)
                 {
+                    // Also reached when no entry matches.
+                    zip.Close();
                     zip = null;
                 }
             }

@@ -41,6 +41,11 @@ namespace Ookii.VistaDialogs
         {
             return dialog.ShowDialog(owner);
         }
+
+        public void Dispose()
+        {
+            dialog.Dispose();
+        }
     }
 
     public class VistaOpenFileDialog : VistaFileDialog
