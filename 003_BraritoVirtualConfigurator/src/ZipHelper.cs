@@ -347,7 +347,6 @@ namespace Brarito.VirtualConfigurator
                             path = pathDirectorySaveFile + @"\" + entry.FileName;
                             fileName = entry.FileName;
                             zip.Entries.Extract(entry.FileName, path);
-                            zip.Close();
                             return path;
                         }
 
@@ -364,7 +363,7 @@ namespace Brarito.VirtualConfigurator
             {
                 if (zip != null)
                 {
-                    // Also reached when no entry matches.
+                    // Closes the archive on every path, found or not.
                     zip.Close();
                     zip = null;
                 }
@@ -433,7 +432,6 @@ namespace Brarito.VirtualConfigurator
                             path = pathDirectorySaveFile + @"\" + entry.FileName;
                             fileName = entry.FileName;
                             zip.Entries.Extract(entry.FileName, path);
-                            zip.Close();
 
                             return path;
                         }
@@ -451,7 +449,7 @@ namespace Brarito.VirtualConfigurator
             {
                 if (zip != null)
                 {
-                    // Also reached when no entry matches.
+                    // Closes the archive on every path, found or not.
                     zip.Close();
                     zip = null;
                 }
