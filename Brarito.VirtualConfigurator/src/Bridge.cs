@@ -92,7 +92,7 @@ namespace Brarito.VirtualConfigurator
         /// <summary>
         /// Server write timeout connection
         /// </summary>
-        private int writeReceiveTimeOutConnection = 500;
+        private int serverWriteTimeOutConnection = 500;
 
         /// <summary>
         /// Objet used for "Read" task
@@ -214,7 +214,7 @@ namespace Brarito.VirtualConfigurator
             this.server = new Server(serverPort);
             //Imposto i timeout di sicurezza per le connessioni da utilizzare
             this.serverReceiveTimeOutConnection = serverReceiveTimeOutConnection;
-            this.writeReceiveTimeOutConnection = serverWriteTimeOutConnection;
+            this.serverWriteTimeOutConnection = serverWriteTimeOutConnection;
             //Inizializzo il timer di polling per la connessione al WebServer
             this.pollTimer = new System.Timers.Timer();
             this.pollTimer.Interval = serverPollConnectTime;
@@ -479,7 +479,7 @@ namespace Brarito.VirtualConfigurator
                                this.CloseClient();
                         
                         //Creo un nuovo client
-                        this.client = new Client(this.serverReceiveTimeOutConnection, this.writeReceiveTimeOutConnection);
+                        this.client = new Client(this.serverReceiveTimeOutConnection, this.serverWriteTimeOutConnection);
 
                         //Determino la sequenza di comando di inizio sessione
                         if (this.bridgeType == BridgeType.MONITOR)

@@ -47,12 +47,12 @@ namespace Brarito.VirtualConfigurator
         /// </summary>
         public string ExportCSVFileDialog(int winHandle)
         {
-            string str = string.Empty;
+            string fileName = string.Empty;
             try
             {
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 {
-                    return str;
+                    return fileName;
                 }
                 // FilterIndex is 1-based, so 1 selects the CSV entry. DefaultExt is added when the
                 // typed name has no extension.
@@ -71,19 +71,19 @@ namespace Brarito.VirtualConfigurator
             catch
             {
             }
-            return str;
+            return fileName;
         }
         /// <summary>
         /// Same owner and return rules as ExportCSVFileDialog, with a text filter.
         /// </summary>
         public string ExportTXTFileDialog(int winHandle)
         {
-            string str = string.Empty;
+            string fileName = string.Empty;
             try
             {
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 {
-                    return str;
+                    return fileName;
                 }
                 this.vistaSaveFileDialog.Filter = "Text files (*.txt)|*.txt|All files (*.*)|*.*";
                 this.vistaSaveFileDialog.FilterIndex = 1;
@@ -98,7 +98,7 @@ namespace Brarito.VirtualConfigurator
             catch
             {
             }
-            return str;
+            return fileName;
         }
 
         private void InitializeComponent()
@@ -134,12 +134,12 @@ namespace Brarito.VirtualConfigurator
 
         public string OpenFileDialog(int winHandle)
         {
-            string str = string.Empty;
+            string fileName = string.Empty;
             try
             {
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 {
-                    return str;
+                    return fileName;
                 }
                 // A new open dialog is created on every call, replacing (and releasing) the
                 // previous one.
@@ -151,11 +151,11 @@ namespace Brarito.VirtualConfigurator
                 this.vistaOpenFileDialog.FileName = string.Empty;
                 if (this.vistaOpenFileDialog.ShowDialog(new Win32Handle((winHandle == 0) ? ((this.flashhWndHandle == 0) ? ((int)this.Handle) : this.flashhWndHandle) : winHandle)) == DialogResult.OK)
                 {
-                    str = this.vistaOpenFileDialog.FileName;
+                    fileName = this.vistaOpenFileDialog.FileName;
                 }
                 else
                 {
-                    str = string.Empty;
+                    fileName = string.Empty;
                 }                
                 // The path is cleared after it is read, so the dialog object keeps no stale name.
                 this.vistaOpenFileDialog.FileName = string.Empty;
@@ -163,17 +163,17 @@ namespace Brarito.VirtualConfigurator
             catch
             {
             }
-            return str;
+            return fileName;
         }
 
         public string SaveFileDialog(int winHandle)
         {
-            string str = string.Empty;
+            string fileName = string.Empty;
             try
             {
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 {
-                    return str;
+                    return fileName;
                 }
                 // Only .mhz is offered here, while the open dialog also accepts .xml.
                 this.vistaSaveFileDialog.Filter = "MHZ files (*.MHZ)|*.mhz";
@@ -189,7 +189,7 @@ namespace Brarito.VirtualConfigurator
             catch
             {
             }
-            return str;
+            return fileName;
         }
 
         public int FlashhWndHandle

@@ -45,19 +45,19 @@ namespace Brarito.VirtualConfigurator
                 // SingleOrDefault gives null when no param has that name, and string.Format prints
                 // null as empty. Two params with the same name, or a param without a name
                 // attribute, throws. The empty catch then leaves the designer texts.
-                string str = (from maj in document.Descendants("param")
+                string versionNumber = (from maj in document.Descendants("param")
                     where maj.Attribute("name").Value == "VERSION"
                     select maj.Value).SingleOrDefault<string>();
-                string str2 = (from min in document.Descendants("param")
+                string releaseNumber = (from min in document.Descendants("param")
                     where min.Attribute("name").Value == "RELEASE"
                     select min.Value).SingleOrDefault<string>();
-                string str3 = (from bld in document.Descendants("param")
+                string buildNumber = (from bld in document.Descendants("param")
                     where bld.Attribute("name").Value == "BUILD"
                     select bld.Value).SingleOrDefault<string>();
                 // With VERSION "4" and RELEASE "2", this shows the localized "Versione" prefix
                 // followed by "4.2".
-                this.lblVersione.Text = string.Format("{0} {1}.{2}", this.resourceManager.GetString("Versione"), str, str2);
-                this.lblBuild.Text = string.Format("{0} {1}", this.resourceManager.GetString("Build"), str3);
+                this.lblVersione.Text = string.Format("{0} {1}.{2}", this.resourceManager.GetString("Versione"), versionNumber, releaseNumber);
+                this.lblBuild.Text = string.Format("{0} {1}", this.resourceManager.GetString("Build"), buildNumber);
             }
             catch
             {
@@ -88,11 +88,11 @@ namespace Brarito.VirtualConfigurator
             try
             {
                 document.Load(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CalraVia\Virtual Configurator\configuration.xml");
-                foreach (string str in document.SelectSingleNode("//param[@name='languages']").InnerText.Split(",".ToCharArray()))
+                foreach (string language in document.SelectSingleNode("//param[@name='languages']").InnerText.Split(",".ToCharArray()))
                 {
-                    if (str.Contains("|DEFAULT"))
+                    if (language.Contains("|DEFAULT"))
                     {
-                        return str.Replace("|DEFAULT", "");
+                        return language.Replace("|DEFAULT", "");
                     }
                 }
             }

@@ -52,7 +52,7 @@ namespace CalraVia.Common.BtDRAF
         /// <summary>
         /// Sorted list contaning found devices.
         /// </summary>
-        private SortedList glUPNPDevicesSortedListTest = new SortedList();
+        private SortedList glUPNPDevicesSortedList = new SortedList();
 
         /// <summary>
         /// Dataset containing discovery information
@@ -640,7 +640,7 @@ namespace CalraVia.Common.BtDRAF
 
                     // Done before the table insert. If the sorted list already holds this UDN, Add
                     // throws, and no row is added and no event is raised.
-                    glUPNPDevicesSortedListTest.Add(loBtDev.UDN, loBtDev);
+                    glUPNPDevicesSortedList.Add(loBtDev.UDN, loBtDev);
 
                     // Values follow the column order: udn, mac, ip, modelname, friendlyname.
                     DataRow loRow = glDeviceTable.Rows.Add(lsDevPrpTemp);
@@ -680,7 +680,7 @@ namespace CalraVia.Common.BtDRAF
                 // Remove from HE List
                 if (glDeviceTable.Rows.Contains(udn))
                 {
-                    glUPNPDevicesSortedListTest.Remove(udn);
+                    glUPNPDevicesSortedList.Remove(udn);
 
                     DataRow loRow = glDeviceTable.Rows.Find(udn);
                     glDeviceTable.Rows.Remove(loRow);
@@ -707,7 +707,7 @@ namespace CalraVia.Common.BtDRAF
         {
             try
             {
-                glUPNPDevicesSortedListTest.Clear();
+                glUPNPDevicesSortedList.Clear();
 
                 int i = 0;
 
