@@ -86,7 +86,7 @@ namespace Brarito.VirtualConfigurator
                                 // Each device must carry ip, modelname and friendlyname children,
                                 // or the .Value access throws and the whole call returns the
                                 // exception text.
-                                foreach (XElement item in XDocument.Parse(this.upnpManager.GetDevicesFromKO(koList[i])).Element("UPNPData").Elements("device").Select(d => d))
+                                foreach (XElement item in XDocument.Parse(this.upnpManager.GetDevicesFromKO(koList[i])).Element("UPNPData").Elements("device"))
                                 {
                                     items.Element("root").Add(
                                         new XElement(
@@ -172,7 +172,7 @@ namespace Brarito.VirtualConfigurator
         /// <summary>
         /// Releases resources.
         /// </summary>
-        protected new void Finalize()
+        ~UPnPHelper()
         {
             this.Dispose(false);
         }
