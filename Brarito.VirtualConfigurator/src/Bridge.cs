@@ -264,8 +264,7 @@ namespace Brarito.VirtualConfigurator
         {
             get
             {
-                string returnValue = this.channelName;
-                return returnValue;
+                return this.channelName;
             }
         }
 
@@ -917,8 +916,7 @@ namespace Brarito.VirtualConfigurator
         /// <returns>A boolean value</returns>
         private static bool isNetworkConnected()
         {
-            bool returnValue = !IPAddress.IsLoopback(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0]);
-            return returnValue;
+            return !IPAddress.IsLoopback(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0]);
         }
 
         /// <summary>
@@ -964,7 +962,7 @@ namespace Brarito.VirtualConfigurator
                 //Analizzo il buffer ricevuto
                 if (this.regexResp != null && !string.IsNullOrEmpty(client.MsgReceived))
                 {
-                    if (client.MsgReceived.ToString() == "*#*0##")
+                    if (client.MsgReceived == OpenCmd.NACK)
                         Utility.Log("Brarito.VirtualConfigurator.Bridge.OnEventClientDataReady", "NACK FOUND!!!!!!!!!!!!!!!!!!!!!!!!!");
                         
                     Utility.Log("Brarito.VirtualConfigurator.Bridge.OnEventClientDataReady", string.Format("Bridge client received: {0}", client.MsgReceived));

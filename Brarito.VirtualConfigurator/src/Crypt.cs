@@ -141,8 +141,7 @@ namespace Brarito.VirtualConfigurator
                 ebx = eax;
             }
             // An empty operazioni returns 0, not the password.
-            Int64 value = eax & 0xFFFFFFFF;
-            return value;
+            return eax & 0xFFFFFFFF;
         }
     }
 }

@@ -40,8 +40,7 @@ namespace Brarito.VirtualConfigurator
 		{
 			// Drops the two leading and two trailing characters, so "*#1234##" gives "1234". Input
 			// shorter than four characters throws.
-			string returnVal = seq1.Substring(2, seq1.Length - 4);
-			return returnVal;
+			return seq1.Substring(2, seq1.Length - 4);
 		}
 		/// <summary>
 		/// Build the new sequence of who identify a log-in (command) session (openwebnet 1.2) -new firmware
@@ -50,8 +49,7 @@ namespace Brarito.VirtualConfigurator
 		public static string ID_SEQ2(long seq2)
 		{
 			// The number 42 gives "*#42##". ExtractDigitsFromSeq1 turns this back into "42".
-			string returnVal = string.Format("*#{0}##", seq2);
-			return returnVal;
+			return string.Format("*#{0}##", seq2);
 		}
 
 		/// <summary>
@@ -60,8 +58,7 @@ namespace Brarito.VirtualConfigurator
 		/// <example>*#{0}##</example>
 		public static string ID_SEQ2(string seq2)
 		{
-			string returnVal = string.Format("*#{0}##", seq2);
-			return returnVal;
+			return string.Format("*#{0}##", seq2);
 		}
 
 		/// <summary>

@@ -27,8 +27,7 @@ namespace Brarito.VirtualConfigurator
                 SelectNodes(string.Format("//./APARTMENT_PHY/COLLECTION_ITEMS/ITEM[(ITEM_CODE = 'HC/HS4680' or ITEM_CODE = 'L/H4656' or ITEM_CODE = 'L/H4655' or ITEM_CODE = 'L/H4653' or ITEM_CODE = 'L/H4652/3' or ITEM_CODE = 'L/H4652/2' or ITEM_CODE = 'L/H4651/2' or ITEM_CODE = '4563') and SYSTEM_TYPE='{0}' and (DIAGNOSTIC/VIRTUAL_CONF!='2' or not(DIAGNOSTIC/VIRTUAL_CONF))]|//PLANT_PROJECT/APARTMENT_PHY/COLLECTION_ITEMS/ITEM[TYPE_OBJ='1' and SYSTEM_TYPE='{0}' and (DIAGNOSTIC/VIRTUAL_CONF!='2' or not(DIAGNOSTIC/VIRTUAL_CONF))]|//PLANT_PROJECT/APARTMENT_PHY/COLLECTION_ITEMS/ITEM[TYPE_OBJ='1' and SYSTEM_TYPE='{0}' and DIAGNOSTIC/VIRTUAL_CONF='2']",
                     systemTypeSubTag));
 
-            XmlNodeList sortedNodeList = SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
-            return sortedNodeList;
+            return SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
         }
 
         public System.Xml.XmlNodeList SelectEnvironmentActuators(Brarito.VirtualConfigurator.BTSystem systemType, string environment)
@@ -66,8 +65,7 @@ namespace Brarito.VirtualConfigurator
                     firstPart, systemTypeSubTag, environment.Trim()));
             }
 
-            XmlNodeList sortedNodeList = SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
-            return sortedNodeList;
+            return SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
         }
 
         /// <summary>
@@ -85,8 +83,7 @@ namespace Brarito.VirtualConfigurator
                 unsortedNodeList = SelectNodes(string.Format("//PLANT_PROJECT/APARTMENT_PHY/COLLECTION_ITEMS/ITEM[BUS_LEVEL='3' and SYSTEM_TYPE='{0}' and (DIAGNOSTIC/VIRTUAL_CONF='2') and TYPE_OBJ='0']",
                     systemTypeSubTag));
 
-            XmlNodeList sortedNodeList = SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
-            return sortedNodeList;
+            return SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
         }
 
         public System.Xml.XmlNodeList SelectInterfaces(Brarito.VirtualConfigurator.BTSystem systemType)
@@ -95,8 +92,7 @@ namespace Brarito.VirtualConfigurator
             // Interfaces are found either by item code F420/F422 or by TYPE_OBJ='3', and the union
             // removes items that match both.
             XmlNodeList unsortedNodeList = SelectNodes(string.Format("//./APARTMENT_PHY/COLLECTION_ITEMS/ITEM[(ITEM_CODE='F422' or ITEM_CODE='F420') and SYSTEM_TYPE='{0}']|//PLANT_PROJECT/APARTMENT_PHY/COLLECTION_ITEMS/ITEM[TYPE_OBJ='3' and SYSTEM_TYPE='{0}']", systemTypeSubTag));
-            XmlNodeList sortedNodeList = SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
-            return sortedNodeList;
+            return SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
         }
 
         public System.Xml.XmlNodeList SelectItemsEnvironments(Brarito.VirtualConfigurator.BTSystem systemType)
@@ -140,8 +136,7 @@ namespace Brarito.VirtualConfigurator
                 unsortedNodeList = SelectNodes(string.Format("//./APARTMENT_PHY/COLLECTION_ITEMS/ITEM[BUS_LEVEL='4' and SYSTEM_TYPE='{0}'][INTERFACE_ADDRESS='{1}'][ITEM_CODE != 'HC/HS4680' and ITEM_CODE != 'L/H4656' and ITEM_CODE != 'L/H4655' and ITEM_CODE != 'L/H4653' and ITEM_CODE != 'L/H4652/3' and ITEM_CODE != 'L/H4652/2' and ITEM_CODE != 'L/H4651/2' and ITEM_CODE != '4563']/CONF_OBJECT[KEY_CONF='ZA' and KEY_VALUE='{2}']/..|//PLANT_PROJECT/APARTMENT_PHY/COLLECTION_ITEMS/ITEM[BUS_LEVEL='4' and SYSTEM_TYPE='{0}'][INTERFACE_ADDRESS='{1}'][TYPE_OBJ='2']/CONF_ITEM[ITEM_CONF='ZA' and ITEM_VALUE='{2}']/..",
                     systemTypeSubTag, interfaceAddress.Trim(), environment.Trim()));
 
-            XmlNodeList sortedNodeList = SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
-            return sortedNodeList;
+            return SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
         }
 
         public System.Xml.XmlNodeList SelectLocalBusEnvironmentsByInterface(Brarito.VirtualConfigurator.BTSystem systemType, string interfaceAddress)
@@ -168,8 +163,7 @@ namespace Brarito.VirtualConfigurator
             // them.
             XmlNodeList unsortedNodeList = SelectNodes(string.Format("//PLANT_PROJECT/APARTMENT_PHY/COLLECTION_ITEMS/ITEM[BUS_LEVEL='4' and SYSTEM_TYPE='{0}' and (DIAGNOSTIC/VIRTUAL_CONF!='2' or not(DIAGNOSTIC/VIRTUAL_CONF)) and TYPE_OBJ='0']",
                     systemTypeSubTag));
-            XmlNodeList sortedNodeList = SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
-            return sortedNodeList;
+            return SortBySubTag(unsortedNodeList, "BUS_USER_DESC");
         }
 
         public System.Xml.XmlNodeList SelectLocalBusInterfaces(Brarito.VirtualConfigurator.BTSystem systemType)
@@ -230,16 +224,14 @@ namespace Brarito.VirtualConfigurator
         public string SelectProjectDate()
         {
             // Throws NullReferenceException if the document has no XML_DATA/DATE.
-            string selectedValue = SelectSingleNode("//./XML_DATA/DATE").InnerText;
-            return selectedValue;
+            return SelectSingleNode("//./XML_DATA/DATE").InnerText;
         }
 
         public string SelectProjectName()
         {
             // Returns the first PROJECT_NAME attribute found anywhere in the document, and throws
             // if there is none.
-            string selectedValue = SelectSingleNode("//./@PROJECT_NAME").Value;
-            return selectedValue;
+            return SelectSingleNode("//./@PROJECT_NAME").Value;
         }
 
         /// <summary>
@@ -274,8 +266,7 @@ namespace Brarito.VirtualConfigurator
                 sortedItems.SelectSingleNode("items").AppendChild(sortedItems.ImportNode(item, true));
             }
             // ChildNodes is live, so it reflects any later change to the new document.
-            XmlNodeList result = sortedItems.SelectSingleNode("items").ChildNodes;
-            return result;
+            return sortedItems.SelectSingleNode("items").ChildNodes;
         }
     }
 }

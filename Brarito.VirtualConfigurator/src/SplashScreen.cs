@@ -179,8 +179,8 @@ namespace Brarito.VirtualConfigurator
         private void SplashScreen_Load(object sender, EventArgs e)
         {
             this.tmrSplash.Tick += new EventHandler(this.tmrSplash_Tick);
-            // 0xbb8 is 3000 ms. Only the first tick matters, because it starts the closing.
-            this.tmrSplash.Interval = 0xbb8;
+            // Only the first tick matters, because it starts the closing.
+            this.tmrSplash.Interval = 3000;
             this.tmrSplash.Enabled = true;
             this.tmrSplash.Start();
             while (base.Opacity < 1.0)

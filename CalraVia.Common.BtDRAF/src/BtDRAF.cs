@@ -876,7 +876,7 @@ namespace CalraVia.Common.BtDRAF
 
             loReturnXml.AppendChild(loReturnXmlHead);
 
-            XmlElement loDataElement = loReturnXml.CreateElement("UPNPData"); ;
+            XmlElement loDataElement = loReturnXml.CreateElement("UPNPData");
 
             // While a search is running, this returns an empty UPNPData element instead of a
             // partial list.
@@ -916,7 +916,7 @@ namespace CalraVia.Common.BtDRAF
             
             loReturnXml.AppendChild(loReturnXmlHead);
 
-            XmlElement loDataElement = loReturnXml.CreateElement("UPNPData"); ;
+            XmlElement loDataElement = loReturnXml.CreateElement("UPNPData");
 
             lock (this)
             {
@@ -1027,7 +1027,7 @@ namespace CalraVia.Common.BtDRAF
             
             loReturnXml.AppendChild(loReturnXmlHead);
 
-            XmlElement loDataElement = loReturnXml.CreateElement("UPNPData"); ;
+            XmlElement loDataElement = loReturnXml.CreateElement("UPNPData");
 
             lock (this)
             {
@@ -1058,7 +1058,7 @@ namespace CalraVia.Common.BtDRAF
             
             loReturnXml.AppendChild(loReturnXmlHead);
 
-            XmlElement loDataElement = loReturnXml.CreateElement("UPNPData"); ;
+            XmlElement loDataElement = loReturnXml.CreateElement("UPNPData");
 
             lock (this)
             {
