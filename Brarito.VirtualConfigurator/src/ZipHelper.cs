@@ -10,10 +10,10 @@ namespace Brarito.VirtualConfigurator
     public class ZipHelper
     {
         /// <summary>
-        /// Aggiunge un file all'archivio con estensione aregy.
+        /// Aggiunge un file all'archivio con estensione mhz.
         /// </summary>
         /// <param name="stream">contenuto del file da aggiungere all'archivio.</param>
-        /// <param name="archiveZip">archivio con estensione aregy.</param>
+        /// <param name="archiveZip">archivio con estensione mhz.</param>
         /// <param name="fileToAdd">percorso + nome da usare per il file da includere nell'archivio.</param>
         /// <returns>True o false a seconda di come va.</returns>
         public bool AddToArchive(MemoryStream stream, string archiveZip, string fileToAdd)
